@@ -21,6 +21,8 @@ namespace RentaRel.CustomActionApi
 					return StatusType.stSuccess;
 				case MessageType.Warning:
 					return StatusType.stWarning;
+				case MessageType.Verbose:
+					return StatusType.stTrace;
 				default:
 					throw new ActionException("Invalid MessageType " + Enum.GetName(typeof(MessageType), type));
 			}

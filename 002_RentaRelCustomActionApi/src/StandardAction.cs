@@ -73,7 +73,8 @@ namespace RentaRel.CustomActionApi
 		Error,
 		Warning,
 		Information,
-		Success
+		Success,
+		Verbose
 	}
 
 	public enum Quoting

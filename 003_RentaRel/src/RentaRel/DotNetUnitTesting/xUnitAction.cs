@@ -100,11 +100,11 @@ namespace RentaRel.DotNetUnitTesting
 		/// </summary>
 		public override bool GetCommandLine(CommandLineBuilder commandLine)
         {
-            commandLine.AddArgument(AssemblyFile, Quoting.Always);
+            commandLine.AddArgument(AssemblyFile, Quoting.Double);
 
             if (!string.IsNullOrEmpty(ConfigFilePath))
             {
-                commandLine.AddArgument(ConfigFilePath, Quoting.Always);
+                commandLine.AddArgument(ConfigFilePath, Quoting.Double);
             }
 
             if (NoShadowCopying)
@@ -113,16 +113,16 @@ namespace RentaRel.DotNetUnitTesting
             }
 
             _temporaryOutputFilePath = Path.GetTempFileName();
-            commandLine.AddArgument("/nunit", _temporaryOutputFilePath, Quoting.Always);
+            commandLine.AddArgument("/nunit", _temporaryOutputFilePath, Quoting.Double);
 
             if (!string.IsNullOrEmpty(XmlReportFile))
             {
-                commandLine.AddArgument("/xml", XmlReportFile, Quoting.Always);
+                commandLine.AddArgument("/xml", XmlReportFile, Quoting.Double);
             }
             
             if (!string.IsNullOrEmpty(HtmlReportFile))
             {
-                commandLine.AddArgument("/html", HtmlReportFile, Quoting.Always);
+                commandLine.AddArgument("/html", HtmlReportFile, Quoting.Double);
             }
 
             // Taken just before the run starts, so it is the base from which per-test start and
