@@ -10,6 +10,16 @@ namespace RentaRel.Tests
 	/// </summary>
 	public static class Projects
 	{
+		/// <summary>
+		/// A file in the output of a project of this repository, built in the configuration of the tests.
+		/// </summary>
+		public static string Built(string project, string file)
+		{
+			string output = System.AppContext.BaseDirectory.TrimEnd('/');
+			string configuration = Path.GetFileName(Path.GetDirectoryName(output));
+			return Path.GetFullPath(Path.Combine(output, "../../../..", project, "bin", configuration, "net10.0", file));
+		}
+
 		public static (int Code, string Output) Run(string body, System.Action<Project> started = null)
 		{
 			string path = Path.GetTempFileName();
