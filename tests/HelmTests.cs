@@ -36,8 +36,7 @@ namespace RentaRel.Tests
 		private string Helm(string type, params string[] properties)
 		{
 			return Step("HelmActions." + type + ", HelmActions", type,
-				new[] { "HelmURL=http://127.0.0.1:" + _port + "/", "Username=admin", "Password=secret" }.Concat(properties)
-					.GroupBy(p => p.Substring(0, p.IndexOf('='))).Select(p => p.Last()).ToArray());
+				new[] { "HelmURL=http://127.0.0.1:" + _port + "/", "Username=admin", "Password=secret" }.Concat(properties).ToArray());
 		}
 
 		[Theory]

@@ -31,12 +31,12 @@ namespace RentaRel.Tests
 
 		/// <summary>
 		/// An &lt;Action&gt; element; each property is "Name=value", typed Integer or Boolean when the
-		/// value reads as one.
+		/// value reads as one. A later property of the same name replaces an earlier one.
 		/// </summary>
 		public static string Step(string type, string description, params string[] properties)
 		{
 			return "<Action Class=\"" + type + "\" Description=\"" + description + "\">"
-				+ string.Concat(properties.Select(Property)) + "</Action>";
+				+ string.Concat(properties.GroupBy(p => p.Substring(0, p.IndexOf('='))).Select(p => Property(p.Last()))) + "</Action>";
 		}
 
 		public static string Property(string property)
