@@ -13,6 +13,7 @@ namespace RentaRel.Tests
 	/// </summary>
 	public class ProbeStep : StandardAction
 	{
+		public static readonly ManualResetEventSlim Waiting = new ManualResetEventSlim();
 		private volatile bool _terminated;
 
 		public ProbeStep()
@@ -39,6 +40,7 @@ namespace RentaRel.Tests
 				case "throw":
 					throw new ActionException("thrown");
 				case "wait":
+					Waiting.Set();
 					for (int i = 0; i < 100 && !_terminated; i++)
 					{
 						Thread.Sleep(50);
@@ -126,7 +128,7 @@ namespace RentaRel.Tests
 		public void StopAbortsTheRunningStep()
 		{
 			var (code, output) = Run(Declarations + Step(Probe, "probe", "Name=x", "Count=1", "Mode=wait"),
-				project => Task.Delay(300).ContinueWith(t => project.Stop()));
+				project => Task.Run(() => ProbeStep.Waiting.Wait()).ContinueWith(t => project.Stop()));
 			Assert.Equal(1, code);
 			Assert.Contains("[Info] terminated=True", output);
 		}
