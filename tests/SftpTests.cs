@@ -98,6 +98,11 @@ namespace RentaRel.Tests
 				"IncludeDirectories=" + directories, "SuppressParentDirectories=" + suppressParents));
 			Assert.Equal(0, code);
 			Assert.Contains("Variable LISTING = " + expected + "\n", output);
+		}
+
+		[Fact]
+		public void ListsLongNamesLikeLs()
+		{
 			Assert.Matches(@"Variable LISTING = -rw-r--r-- 1 \d+ +\d+ +7 \w{3} \d\d \d\d:\d\d c\.log\n\n",
 				Run(Connect() + List("RemoteMask=c.log", "LongFilenames=true")).Output);
 		}

@@ -72,11 +72,7 @@ namespace HelmServer
 					return;
 				}
 
-				byte[] body;
-				lock (Suspended)
-				{
-					body = Encoding.UTF8.GetBytes(new XElement("HelmResponse", Answer(context.Request.QueryString)).ToString());
-				}
+				byte[] body = Encoding.UTF8.GetBytes(new XElement("HelmResponse", Answer(context.Request.QueryString)).ToString());
 				context.Response.ContentType = "text/xml; charset=utf-8";
 				await context.Response.OutputStream.WriteAsync(body);
 				context.Response.Close();

@@ -35,8 +35,7 @@ namespace RentaRel.Host
 
 		public IOptionsObject GetOptionsObject(string category, string name)
 		{
-			var options = _project.Options.FirstOrDefault(o => Same(o.Category, category) && Same(o.Name, name));
-			return options.Properties == null ? null : new OptionsObject { Properties = options.Properties };
+			return _project.Options.FirstOrDefault(o => Same(o.Category, category) && Same(o.Name, name));
 		}
 
 		/// <summary>
@@ -133,6 +132,8 @@ namespace RentaRel.Host
 
 	public class OptionsObject : IOptionsObject
 	{
+		public string Category { get; set; }
+		public string Name { get; set; }
 		public IPropertyStore Properties { get; set; }
 	}
 

@@ -31,7 +31,7 @@ namespace RentaRel.Host
 		private Step _running;
 
 		public Dictionary<string, string> Variables { get; } = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-		public List<(string Category, string Name, PropertyStore Properties)> Options { get; } = new List<(string, string, PropertyStore)>();
+		public List<OptionsObject> Options { get; } = new List<OptionsObject>();
 		public SetServices Sets { get; } = new SetServices();
 		public ProjectObjectService ProjectObjects { get; } = new ProjectObjectService();
 		public bool IsStopSignalled => _stopSignalled;
@@ -58,7 +58,7 @@ namespace RentaRel.Host
 						project.Variables[Required(element, "Name")] = element.Value;
 						break;
 					case "Options":
-						project.Options.Add((Required(element, "Category"), Required(element, "Name"), PropertyStore.Load(element)));
+						project.Options.Add(new OptionsObject { Category = Required(element, "Category"), Name = Required(element, "Name"), Properties = PropertyStore.Load(element) });
 						break;
 					case "FileSet":
 						project.Sets.FileSets.Add(new FileSet { Name = Required(element, "Name") });
