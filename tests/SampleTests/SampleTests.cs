@@ -12,5 +12,8 @@ namespace SampleTests
 
 		[Fact]
 		public void Fails() => Assert.Equal(3, 1 + 1);
+
+		[Fact(Skip = "Reported as not run")]
+		public void Skipped() => Assert.True(false);
 	}
 }

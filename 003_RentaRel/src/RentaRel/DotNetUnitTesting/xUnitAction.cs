@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Xml;
 using System.Xml.Serialization;
@@ -179,6 +180,10 @@ namespace RentaRel.DotNetUnitTesting
                     SendMessage("No unit test results available.", MessageType.Information);
                     return null;
                 }
+                finally
+                {
+                    File.Delete(_temporaryOutputFilePath);
+                }
 
                 // Every test-case element at any depth counts, however the suites are nested.
                 XmlNodeList nodes = document.SelectNodes("//test-case");
@@ -190,12 +195,13 @@ namespace RentaRel.DotNetUnitTesting
 
                     XmlNode node = nodes[i];
                     SolviRia.FinalBuilderServer.ServerAPI.FBUnitTestResult result = testRun.Results[i];
-                    // The name, executed and success attributes must be present: a missing one
-                    // gives a NullReferenceException, and a value that is not "True" or "False"
-                    // (case-insensitive) makes Boolean.Parse throw.
+                    // The name and executed attributes must be present: a missing one gives a
+                    // NullReferenceException, and a value that is not "True" or "False"
+                    // (case-insensitive) makes Boolean.Parse throw. A case that was not run, such
+                    // as a skipped one, has no success attribute and counts as unsuccessful.
                     result.Name = node.Attributes["name"].Value;
                     result.Executed = Boolean.Parse(node.Attributes["executed"].Value);
-                    result.Result = Boolean.Parse(node.Attributes["success"].Value);
+                    result.Result = node.Attributes["success"] != null && Boolean.Parse(node.Attributes["success"].Value);
 
                     // Each case adds to exactly one of passed, failed or not run, so TotalRun
                     // equals passed plus failed.
@@ -220,9 +226,9 @@ namespace RentaRel.DotNetUnitTesting
                     {
                         // Seconds are converted to milliseconds, for example "0.0125" becomes
                         // 12.5, which rounds to 12 because decimal rounding is to even.
-                        // decimal.Parse uses the current culture, so a mismatched separator or a
-                        // missing attribute falls to 0.
-                        result.Time = (long)Math.Round(decimal.Parse(node.Attributes["time"].Value) * 1000);
+                        // The report writes a dot as the decimal separator whatever the culture;
+                        // a missing attribute falls to 0.
+                        result.Time = (long)Math.Round(decimal.Parse(node.Attributes["time"].Value, CultureInfo.InvariantCulture) * 1000);
                     }
                     catch
                     {
