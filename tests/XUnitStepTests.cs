@@ -12,25 +12,22 @@ namespace RentaRel.Tests
 		[InlineData(true, 0, "de-DE")]
 		public void RunsTheConsoleAndPublishesTheCounts(bool ignoreFailure, int expectedCode, string culture)
 		{
+			string options = "<Options Category=\"Testing Tools\" Name=\".Net Testing Tools\"><Property Name=\"xUnitConsolePath\">"
+				+ Built("stubs/xUnitConsole", "xUnitConsole") + "</Property></Options>";
 			CultureInfo previous = CultureInfo.CurrentCulture;
 			CultureInfo.CurrentCulture = new CultureInfo(culture);
+			(int code, string output) = (0, null);
 			try
 			{
-				Runs(ignoreFailure, expectedCode);
+				(code, output) = Run(options + Step("RentaRel.DotNetUnitTesting.xUnitAction, RentaRel", "Sample run",
+					"AssemblyFile=" + Built("tests/SampleTests", "SampleTests.dll"), "NoShadowCopying=true", "ConfigFilePath=",
+					"XmlReportPath=", "HtmlReportPath=", "IgnoreFailure=" + ignoreFailure));
 			}
 			finally
 			{
 				CultureInfo.CurrentCulture = previous;
 			}
-		}
 
-		private static void Runs(bool ignoreFailure, int expectedCode)
-		{
-			string options = "<Options Category=\"Testing Tools\" Name=\".Net Testing Tools\"><Property Name=\"xUnitConsolePath\">"
-				+ Built("stubs/xUnitConsole", "xUnitConsole") + "</Property></Options>";
-			var (code, output) = Run(options + Step("RentaRel.DotNetUnitTesting.xUnitAction, RentaRel", "Sample run",
-				"AssemblyFile=" + Built("tests/SampleTests", "SampleTests.dll"), "NoShadowCopying=true", "ConfigFilePath=",
-				"XmlReportPath=", "HtmlReportPath=", "IgnoreFailure=" + ignoreFailure));
 			Assert.Equal(expectedCode, code);
 			Assert.Contains("Metric Unit_Tests/Test_Run_Name = Sample run", output);
 			Assert.Contains("Metric Unit_Tests/Tests_Successful = 2", output);
