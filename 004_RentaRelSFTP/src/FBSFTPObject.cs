@@ -26,7 +26,7 @@ namespace RentaRel.SFTP
 		/// <summary>
 		/// The IncludedAttributes flag that marks the permission bits as set.
 		/// </summary>
-		private const int PermissionsAttribute = 32;
+		internal const int PermissionsAttribute = 32;
 
 		private SftpClient _client;
 		private TimeSpan _keepAlivePeriod = Timeout.InfiniteTimeSpan;

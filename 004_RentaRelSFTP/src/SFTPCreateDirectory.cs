@@ -86,8 +86,7 @@ namespace RentaRel.SFTP
 				OtherRead = (bool) GetProperty("OtherReadPermission"),
 				OtherWrite = (bool) GetProperty("OtherWritePermission"),
 				OtherExecute = (bool) GetProperty("OtherExecutePermission"),
-				// sb_sftp_attrs_permissions
-				IncludedAttributes = 32
+				IncludedAttributes = FBSFTPObject.PermissionsAttribute
 			};
 			return attrs;
 		}
