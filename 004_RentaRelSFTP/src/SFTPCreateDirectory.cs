@@ -75,7 +75,7 @@ namespace RentaRel.SFTP
 		{
 			// IncludedAttributes marks only the permission fields as set, so other attribute
 			// fields are not sent.
-			var attrs = new TElSftpFileAttributes
+			return new TElSftpFileAttributes
 			{
 				UserRead = (bool) GetProperty("UserReadPermission"),
 				UserWrite = (bool) GetProperty("UserWritePermission"),
@@ -88,7 +88,6 @@ namespace RentaRel.SFTP
 				OtherExecute = (bool) GetProperty("OtherExecutePermission"),
 				IncludedAttributes = FBSFTPObject.PermissionsAttribute
 			};
-			return attrs;
 		}
 
 		public override void Validate()
