@@ -3,6 +3,7 @@ using System.IO;
 using System.Xml.Serialization;
 
 using RentaRel.CustomActionApi;
+using SolviRia.FinalBuilderServer.ServerAPI;
 
 namespace RentaRel.DotNetUnitTesting
 {
@@ -46,12 +47,12 @@ namespace RentaRel.DotNetUnitTesting
         /// Returning null means there is nothing to publish; PublishResults then sends no metrics
         /// at all.
         /// </summary>
-        protected virtual SolviRia.FinalBuilderServer.ServerAPI.FBUnitTestRun InterpretUnitTestResults()
+        protected virtual FBUnitTestRun InterpretUnitTestResults()
         {
             return null;
         }
 
-        private void PublishResults(SolviRia.FinalBuilderServer.ServerAPI.FBUnitTestRun testRun)
+        private void PublishResults(FBUnitTestRun testRun)
         {
             if (testRun == null)
             {
@@ -60,7 +61,7 @@ namespace RentaRel.DotNetUnitTesting
 
             using (MemoryStream memoryStream = new MemoryStream())
             {
-                XmlSerializer serializer = new XmlSerializer(typeof(SolviRia.FinalBuilderServer.ServerAPI.FBUnitTestRun));
+                XmlSerializer serializer = new XmlSerializer(typeof(FBUnitTestRun));
                 serializer.Serialize(memoryStream, testRun);
                 memoryStream.Seek(0, SeekOrigin.Begin);
                 

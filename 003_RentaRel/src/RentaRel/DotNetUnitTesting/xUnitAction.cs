@@ -5,6 +5,7 @@ using System.Xml;
 using System.Xml.Serialization;
 
 using RentaRel.CustomActionApi;
+using SolviRia.FinalBuilderServer.ServerAPI;
 
 namespace RentaRel.DotNetUnitTesting
 {
@@ -155,11 +156,11 @@ namespace RentaRel.DotNetUnitTesting
         /// Returns null when the temp file is missing or is not well-formed XML. In both cases
         /// nothing is published.
         /// </summary>
-        protected override SolviRia.FinalBuilderServer.ServerAPI.FBUnitTestRun InterpretUnitTestResults()
+        protected override FBUnitTestRun InterpretUnitTestResults()
         {
             if (File.Exists(_temporaryOutputFilePath))
             {
-                SolviRia.FinalBuilderServer.ServerAPI.FBUnitTestRun testRun = new SolviRia.FinalBuilderServer.ServerAPI.FBUnitTestRun();
+                FBUnitTestRun testRun = new FBUnitTestRun();
                 int totalPassed = 0;
                 int totalFailed = 0;
                 int totalRun = 0;
@@ -187,14 +188,14 @@ namespace RentaRel.DotNetUnitTesting
 
                 // Every test-case element at any depth counts, however the suites are nested.
                 XmlNodeList nodes = document.SelectNodes("//test-case");
-                testRun.Results = new SolviRia.FinalBuilderServer.ServerAPI.FBUnitTestResult[nodes.Count];
+                testRun.Results = new FBUnitTestResult[nodes.Count];
                 
                 for (int i = 0; i < nodes.Count; i++)
                 {
-                    testRun.Results[i] = new SolviRia.FinalBuilderServer.ServerAPI.FBUnitTestResult();
+                    testRun.Results[i] = new FBUnitTestResult();
 
                     XmlNode node = nodes[i];
-                    SolviRia.FinalBuilderServer.ServerAPI.FBUnitTestResult result = testRun.Results[i];
+                    FBUnitTestResult result = testRun.Results[i];
                     // The name and executed attributes must be present: a missing one gives a
                     // NullReferenceException, and a value that is not "True" or "False"
                     // (case-insensitive) makes Boolean.Parse throw. A case that was not run, such
